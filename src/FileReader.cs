@@ -111,6 +111,24 @@ namespace ClassLibrarySD
             return bytesread;
         }
 
+        public unsafe int Read(byte[] buffer, int index, int count)
+        {
+            int bytesread = 0;
+            errorCode = 0;
+
+            fixed (byte* p = buffer)
+            {
+                if (!ReadFile(handle, p + index, count, &bytesread, 0))
+                {// cannot continue reading
+                    errorCode = Marshal.GetLastWin32Error();
+                    LastErrorText = GetErrorMessage(errorCode);
+                    return 0;
+                }
+            }
+
+            return bytesread;
+        }
+
         public unsafe int Seek(long position)
         {
             // move the file position to the specified location
