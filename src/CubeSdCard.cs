@@ -347,6 +347,8 @@ namespace ClassLibrarySD
                 return FC_FileNameTooShort;
             }
 
+            if (fr != null)
+                fr.Close();     // card of an earlier open
             fr = new FileReader();
        
             result = fr.Open(args);
@@ -361,6 +363,8 @@ namespace ClassLibrarySD
             if (fr.Seek(SDOffset2Header) != 0)
             {
                 LastErrorText = "Could not seek to header in SD card!";
+                fr.Close();
+                fr = null;
                 return FC_Seek2HeaderFailed;
             }
             byte[] headerSector = new byte[Math.Max(_SDsectorlen, sizeof(ImageInformationField))];
@@ -431,10 +435,10 @@ namespace ClassLibrarySD
                     uint EoSensMemModulo;
                     if (GainAndModel < 2)
                     {// Cube6, don't know whether there is a mini with gain&&model <2
-                        R1_linlen = BM_R1_Cube7_linlen;
-                        R1_numlin = BM_R1_Cube7_numlin;
-                        R1_linlen_shift = R1_Cube7_linlen_shift;
-                        R1_numlin_shift = R1_Cube7_numlin_shift;
+                        R1_linlen = BM_R1_Cube6_linlen;
+                        R1_numlin = BM_R1_Cube6_numlin;
+                        R1_linlen_shift = R1_Cube6_linlen_shift;
+                        R1_numlin_shift = R1_Cube6_numlin_shift;
                         EoSensLiveSize = Cube6LiveSize;
                         EoSensMemModulo = MemModulo_cube6;
 
@@ -503,6 +507,8 @@ namespace ClassLibrarySD
                     long ReadBufferSize;      //should not exceed 2Gyte, it would be better to define std size of 256MB
                     ReadBufferSize = (long)ReadBufferSizeMax / _FrameSize * _FrameSize + 2 * _SDsectorlen;
                     int bufferSize = (int)ReadBufferSize;
+                    if (SDReadBuffer != null)
+                        Marshal.FreeHGlobal(FrameBuffer);   // buffer of an earlier open or drive
                     SDReadBuffer = new byte[ReadBufferSize];
 
                     FrameBuffer = Marshal.AllocHGlobal(bufferSize);    // get buffer from heap
@@ -675,7 +681,7 @@ namespace ClassLibrarySD
                     {
                         FramesToRead = _NumberOfFrames;
                     }
-                    if (fr.Seek(_SDsectorlen) != 0)
+                    if (fr.Seek(_SDsectorlen) == 0)
                     {
                         BytesTransferred = fr.Read(sector, 0, _SDsectorlen);
                         if (BytesTransferred != _SDsectorlen)
@@ -818,7 +824,7 @@ namespace ClassLibrarySD
                 {
                     SDReadBuffer = null;
                     Marshal.FreeHGlobal(FrameBuffer);
-                    if (fr.Close() != 0)
+                    if (fr != null && fr.Close() != 0)
                     {
                         LastErrorText = fr.LastErrorText;
                     }

@@ -53,7 +53,7 @@ namespace ClassLibrarySD
         /// <summary>
         /// fixed element Byte: it covers the rest of the first sector
         /// </summary>
-        private fixed byte FirstSectorRest[408];
+        private fixed byte FirstSectorRest[404];
         #endregion
     }
 }

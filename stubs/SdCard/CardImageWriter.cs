@@ -36,7 +36,7 @@ namespace SdCard
             BitConverter.GetBytes(ImageMarker).CopyTo(header, 0);
             header[16] = (byte)((GainStep << 4) | Model);
             BitConverter.GetBytes(FrameRate).CopyTo(header, 17);   // FreeText[0..2]
-            uint r1 = (uint)(FrameWidth / 16 - 1) << 8 | (uint)(FrameHeight - 1) << 15 | (uint)Log2(MemorySize >> 31) << 5;
+            uint r1 = (uint)(FrameWidth / 16 - 1) << 8 | (uint)(FrameHeight - 1) << (Model < 2 ? 16 : 15) | (uint)Log2(MemorySize >> 31) << 5;
             if (Sequences > 1)
                 r1 |= 0x80000000 | (uint)(Log2(Sequences) - 1) << 28;
             BitConverter.GetBytes(r1).CopyTo(header, 96);

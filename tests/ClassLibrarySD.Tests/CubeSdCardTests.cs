@@ -114,9 +114,10 @@ namespace ClassLibrarySD.Tests
             string[] types = { "Cube6", "mini1", "Cube7", "mini2" };
             for (int model = 0; model < 4; model++)
             {
-                // the frame counts follow from the write pointers only with the model's own live size
+                // the frame counts follow from the write pointers only with the model's own live size and line count
                 CubeSdCard card = Open(new CardImageWriter { Model = model }, 10);
                 Assert.EndsWith(" " + types[model], card.CubeType);
+                Assert.Equal(64u, card.FrameHeight);
                 Assert.Equal(0, card.CubeSdCardReader(CMD_CLOSE, 0, 0));
             }
 
@@ -136,7 +137,7 @@ namespace ClassLibrarySD.Tests
 
             Spoil(HeaderOffset + 1, 0xFF);          // the marker back, no write pointers
             Spoil(HeaderOffset + 32, new byte[8]);
-            Open(null, -9);
+            Assert.Equal(0, Open(null, -9).CubeSdCardReader(CMD_CLOSE, 0, 0));
 
             new CardImageWriter().Write(image);
             Spoil(HeaderOffset + 512 + 256 * 64, 1);    // frame 2's marker
