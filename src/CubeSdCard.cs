@@ -347,8 +347,7 @@ namespace ClassLibrarySD
                 return FC_FileNameTooShort;
             }
 
-            if (fr != null)
-                fr.Close();     // card of an earlier open
+            ReadSDCardWrite2recfile(args, SDcommands.CMD_CLOSE, 0, 0);    // release the card and buffers of an earlier open
             fr = new FileReader();
        
             result = fr.Open(args);
@@ -507,8 +506,6 @@ namespace ClassLibrarySD
                     long ReadBufferSize;      //should not exceed 2Gyte, it would be better to define std size of 256MB
                     ReadBufferSize = (long)ReadBufferSizeMax / _FrameSize * _FrameSize + 2 * _SDsectorlen;
                     int bufferSize = (int)ReadBufferSize;
-                    if (SDReadBuffer != null)
-                        Marshal.FreeHGlobal(FrameBuffer);   // buffer of an earlier open or drive
                     SDReadBuffer = new byte[ReadBufferSize];
 
                     FrameBuffer = Marshal.AllocHGlobal(bufferSize);    // get buffer from heap
