@@ -132,7 +132,7 @@ namespace ClassLibrarySD
           private byte[] sector;
         private byte[] SDReadBuffer;
 
-        private static string strDivecID;
+        private static string strDeviceID;
         private static int _SDsectorlen=512;
         private static int _SDsectorcount=0;
 
@@ -262,7 +262,7 @@ namespace ClassLibrarySD
                         Size = Convert.ToDouble(sizetext);
                         if ((Size > 0) && (Size < 32000000000))
                         {
-                            strDivecID = wmi_HD["DeviceID"].ToString();
+                            strDeviceID = wmi_HD["DeviceID"].ToString();
              
                             try
                             {
@@ -309,7 +309,7 @@ namespace ClassLibrarySD
                                 _SDsectorcount = Convert.ToInt32(freespace / (Double)_SDsectorlen);
                             }
 
-                            returnValue = ReadSDCardHeader(strDivecID);
+                            returnValue = ReadSDCardHeader(strDeviceID);
                             if (returnValue > 0)
                             {
                                 break;
@@ -325,11 +325,11 @@ namespace ClassLibrarySD
             }
             else if (command == CubeSdCardReaderCommands.CMD_READ_FRAME)
             {
-                returnValue = (int)ReadSDCardWrite2recfile(strDivecID, (SDcommands)CubeSdCardReaderCommands.CMD_READ_FRAME, frameNumber, MaxFrameCount);
+                returnValue = (int)ReadSDCardWrite2recfile(strDeviceID, (SDcommands)CubeSdCardReaderCommands.CMD_READ_FRAME, frameNumber, MaxFrameCount);
             }
             else if (command == CubeSdCardReaderCommands.CMD_CLOSE)
             {
-                returnValue = (int)ReadSDCardWrite2recfile(strDivecID, SDcommands.CMD_CLOSE, frameNumber, MaxFrameCount);
+                returnValue = (int)ReadSDCardWrite2recfile(strDeviceID, SDcommands.CMD_CLOSE, frameNumber, MaxFrameCount);
             }
             return (returnValue);
         }
@@ -416,7 +416,7 @@ namespace ClassLibrarySD
                     {
                         _IrigBEnabled = 1;
                     }
-                    else if (IIF.IregB[0] != 0 || ((byte*)IIF.IregB)[1] != 0 || ((byte*)IIF.IregB)[2] != 0 || ((byte*)IIF.IregB)[3] != 0)
+                    else if (IIF.IrigB[0] != 0 || ((byte*)IIF.IrigB)[1] != 0 || ((byte*)IIF.IrigB)[2] != 0 || ((byte*)IIF.IrigB)[3] != 0)
                     {
                         _IrigBEnabled = 1;
                     }
@@ -657,7 +657,7 @@ namespace ClassLibrarySD
             long FramesToRead = 1;
             int j;
             int ReadLength;
-            Int64 NumerOfFramesAvailable;
+            Int64 NumberOfFramesAvailable;
             Int64 FrameStartAddressInSD;
             Int64 tmp;
             Int64 FrameStartInBlock = 0;
@@ -747,9 +747,9 @@ namespace ClassLibrarySD
                     // set address to first frame
                     if (fr.Seek(FrameStartAddressInSD) == 0)
                     {
-                            NumerOfFramesAvailable = MaxFrameCount < _MaxFramesInBuffer ? MaxFrameCount : _MaxFramesInBuffer;
+                            NumberOfFramesAvailable = MaxFrameCount < _MaxFramesInBuffer ? MaxFrameCount : _MaxFramesInBuffer;
 
-                            FramesToRead = lastFramePartLen < NumerOfFramesAvailable ? lastFramePartLen : NumerOfFramesAvailable;
+                            FramesToRead = lastFramePartLen < NumberOfFramesAvailable ? lastFramePartLen : NumberOfFramesAvailable;
 
                             if (Cmd == CubeSdCard.SDcommands.CMD_READ_FRAME)
                             {

@@ -35,11 +35,11 @@ namespace ClassLibrarySD
         [MarshalAs(UnmanagedType.U1)]
         public byte GainAndModel;
         /// <summary>
-        /// FreeText spans offsets 17 to 27, so IregB lands on the 4-byte boundary at 28 with no
+        /// FreeText spans offsets 17 to 27, so IrigB lands on the 4-byte boundary at 28 with no
         /// padding.
         /// </summary>
         public fixed byte FreeText[11];
-        public fixed byte IregB[4];
+        public fixed byte IrigB[4];
         /// <summary>
         /// Sixteen 4-byte pointers occupy offsets 32 to 95.
         /// </summary>
