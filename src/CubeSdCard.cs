@@ -280,7 +280,7 @@ namespace ClassLibrarySD
                             {
                                 _SDsectorlen = 512;
                             }
-                            if (Size < (Double)(1 * 1024 * 1024 * 1024))
+                            if (Size < 1 * 1024 * 1024 * 1024)
                             {
                                 double freespace = 0;
                                 string letter = "";
@@ -294,19 +294,19 @@ namespace ClassLibrarySD
                                             letter = logical["Name"].ToString();
 
                                             DriveInfo driveInfo = new DriveInfo(letter);
-                                            freespace += (Double)driveInfo.TotalSize;
+                                            freespace += driveInfo.TotalSize;
                                         }
                                     }
                                 }
                                 catch
                                 {
                                 }
-                                if (freespace < (Double)(1 * 1024 * 1024 * 1024))
+                                if (freespace < 1 * 1024 * 1024 * 1024)
                                 {                // not formatted
-                                    freespace = (Double)1 * 1024 * 1024 * 1024;
+                                    freespace = 1 * 1024 * 1024 * 1024;
                                     freespace *= 8;
                                 }
-                                _SDsectorcount = Convert.ToInt32(freespace / (Double)_SDsectorlen);
+                                _SDsectorcount = Convert.ToInt32(freespace / _SDsectorlen);
                             }
 
                             returnValue = ReadSDCardHeader(strDeviceID);
@@ -325,7 +325,7 @@ namespace ClassLibrarySD
             }
             else if (command == CubeSdCardReaderCommands.CMD_READ_FRAME)
             {
-                returnValue = (int)ReadSDCardWrite2recfile(strDeviceID, (SDcommands)CubeSdCardReaderCommands.CMD_READ_FRAME, frameNumber, MaxFrameCount);
+                returnValue = (int)ReadSDCardWrite2recfile(strDeviceID, SDcommands.CMD_READ_FRAME, frameNumber, MaxFrameCount);
             }
             else if (command == CubeSdCardReaderCommands.CMD_CLOSE)
             {
@@ -385,22 +385,22 @@ namespace ClassLibrarySD
                 else
                 {
                     
-                    _CubeMemorySize = (IIF.R1 & ((uint)0b011 << 5));
+                    _CubeMemorySize = (IIF.R1 & (0b011 << 5));
                     if (_CubeMemorySize == 0)
                     {
-                        _CubeMemorySize = (long)0x80000000;
+                        _CubeMemorySize = 0x80000000;
                     }
                     else if (_CubeMemorySize == (0b001 << 5))
                     {
-                        _CubeMemorySize = (long)0x100000000;
+                        _CubeMemorySize = 0x100000000;
                     }
                     else if (_CubeMemorySize == (0b010 << 5))
                     {
-                        _CubeMemorySize = (long)0x200000000;
+                        _CubeMemorySize = 0x200000000;
                     }
                     else
                     {
-                        _CubeMemorySize = (long)0x400000000;
+                        _CubeMemorySize = 0x400000000;
                     }
 
                     _ColorMode = ((IIF.R1 & (0b1<<7))==0?0:1);
@@ -409,14 +409,14 @@ namespace ClassLibrarySD
 
                     int GainAndModel = ((IIF.GainAndModel) & (0xF));
 
-                    _FrameRate = (int)IIF.FreeText[0] + (((byte*)IIF.FreeText)[1] << 8) + (((byte*)IIF.FreeText)[2] << 16);
-                    _Gain = (double)1 + (((IIF.GainAndModel) & 0xF0) >> 4) * (0.5);
+                    _FrameRate = IIF.FreeText[0] + (IIF.FreeText[1] << 8) + (IIF.FreeText[2] << 16);
+                    _Gain = 1 + (((IIF.GainAndModel) & 0xF0) >> 4) * (0.5);
 
-                    if ((((byte*)IIF.FreeText)[8] != 0) || (((byte*)IIF.FreeText)[9] != 0) || (((byte*)IIF.FreeText)[10] != 0))
+                    if ((IIF.FreeText[8] != 0) || (IIF.FreeText[9] != 0) || (IIF.FreeText[10] != 0))
                     {
                         _IrigBEnabled = 1;
                     }
-                    else if (IIF.IrigB[0] != 0 || ((byte*)IIF.IrigB)[1] != 0 || ((byte*)IIF.IrigB)[2] != 0 || ((byte*)IIF.IrigB)[3] != 0)
+                    else if (IIF.IrigB[0] != 0 || IIF.IrigB[1] != 0 || IIF.IrigB[2] != 0 || IIF.IrigB[3] != 0)
                     {
                         _IrigBEnabled = 1;
                     }
@@ -504,7 +504,7 @@ namespace ClassLibrarySD
 
                     long ReadBufferSizeMax = 0x80000000/*2Gyte*/ / 256;       //should not exceed 2Gyte, it would be better to define std size of 256MB, i am not sure it will work with 2Gyte
                     long ReadBufferSize;      //should not exceed 2Gyte, it would be better to define std size of 256MB
-                    ReadBufferSize = (long)ReadBufferSizeMax / _FrameSize * _FrameSize + 2 * _SDsectorlen;
+                    ReadBufferSize = ReadBufferSizeMax / _FrameSize * _FrameSize + 2 * _SDsectorlen;
                     int bufferSize = (int)ReadBufferSize;
                     SDReadBuffer = new byte[ReadBufferSize];
 
@@ -606,15 +606,15 @@ namespace ClassLibrarySD
 
                     if (_NumberOfFrames > 0)
                     {
-                        if (ReadSDCardWrite2recfile(args, (SDcommands)SDcommands.CMD_INIT, (Int64)1, (Int64)1) > 0)
+                        if (ReadSDCardWrite2recfile(args, SDcommands.CMD_INIT, 1, 1) > 0)
                         {
                             for (seq = 0; seq < _NumberOfSequences; seq++)
                             {
-                                ReadSDCardWrite2recfile(args, (SDcommands)SDcommands.CMD_READ_IIF, SDSequenceInfo[seq].TriggerFrameNrAbs, (Int64)1);
+                                ReadSDCardWrite2recfile(args, SDcommands.CMD_READ_IIF, SDSequenceInfo[seq].TriggerFrameNrAbs, 1);
                                 SDSequenceInfo[seq].RefTime = MIFdata[seq].RefTime;
                             }
                         }
-                        return (int)_NumberOfFrames;
+                        return _NumberOfFrames;
                     }
                     else
                     {

@@ -132,7 +132,7 @@ namespace ClassLibrarySD
         public unsafe int Seek(long position)
         {
             // move the file position to the specified location
-            if (!SetFilePointerEx(handle, position, (long*)null, 0))
+            if (!SetFilePointerEx(handle, position, null, 0))
                 return -1;
 
             return 0;
