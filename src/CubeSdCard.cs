@@ -253,13 +253,11 @@ namespace ClassLibrarySD
                 ManagementObjectSearcher searcher = new
                    ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
                 double Size;
-                string sizetext;
                 foreach (ManagementObject wmi_HD in searcher.Get())
                 {
                     try
                     {
-                        sizetext = wmi_HD["Size"].ToString();
-                        Size = Convert.ToDouble(sizetext);
+                        Size = Convert.ToDouble(wmi_HD["Size"].ToString());
                         if ((Size > 0) && (Size < 32000000000))
                         {
                             strDeviceID = wmi_HD["DeviceID"].ToString();
@@ -358,7 +356,6 @@ namespace ClassLibrarySD
                 return FC_OpenFailed;
             }
 
-            ImageInformationField* ptrIIF = &IIF;
             if (fr.Seek(SDOffset2Header) != 0)
             {
                 LastErrorText = "Could not seek to header in SD card!";
@@ -370,7 +367,7 @@ namespace ClassLibrarySD
             fixed (byte* pHeader = headerSector)
             {
                 BytesTransferred = fr.ReadIIF((ImageInformationField*)pHeader, 0, _SDsectorlen);
-                *ptrIIF = *(ImageInformationField*)pHeader;
+                IIF = *(ImageInformationField*)pHeader;
             }
             LastErrorText = fr.LastErrorText;
             fr.Close();
@@ -494,7 +491,6 @@ namespace ClassLibrarySD
                     }
 
                     int seq;
-                    long FrameStartAddressInSD;
 
                     long TriggerFrameInSequence=0;
                     long SequenceSizeSD = _CubeMemorySize / _maxSequences;
@@ -505,10 +501,9 @@ namespace ClassLibrarySD
                     long ReadBufferSizeMax = 0x80000000/*2Gyte*/ / 256;       //should not exceed 2Gyte, it would be better to define std size of 256MB, i am not sure it will work with 2Gyte
                     long ReadBufferSize;      //should not exceed 2Gyte, it would be better to define std size of 256MB
                     ReadBufferSize = ReadBufferSizeMax / _FrameSize * _FrameSize + 2 * _SDsectorlen;
-                    int bufferSize = (int)ReadBufferSize;
                     SDReadBuffer = new byte[ReadBufferSize];
 
-                    FrameBuffer = Marshal.AllocHGlobal(bufferSize);    // get buffer from heap
+                    FrameBuffer = Marshal.AllocHGlobal((int)ReadBufferSize);    // get buffer from heap
                     _FramePtr = FrameBuffer.ToInt64();                 // return address pointer for buffer
 
                     _MaxFramesInBuffer = (ReadBufferSize - 2 * _SDsectorlen) / _FrameSize;
@@ -791,11 +786,9 @@ namespace ClassLibrarySD
                                 RM.SDFirstFrameInBlock = RM.NextFrameNrToRead;
                                 RM.SDLastFrameInBlock = RM.SDFirstFrameInBlock + FramesToRead - 1;
 
-                                long SizeToTransfer;
-                                SizeToTransfer = _FrameSize;
 
                                 if (Cmd == CubeSdCard.SDcommands.CMD_READ_FRAME)
-                                    Marshal.Copy(SDReadBuffer, RM.SDOffsetFirstFrame, FrameBuffer, (int)SizeToTransfer);
+                                    Marshal.Copy(SDReadBuffer, RM.SDOffsetFirstFrame, FrameBuffer, (int)_FrameSize);
                                 else
                                 {
                                     RM.SDFirstFrameInBlock = -1;
