@@ -228,15 +228,15 @@ namespace ClassLibrarySD
               
                 sector = new byte[_SDsectorlen];
 
-                MIFdata = new interpretedMIF[R1_Cube6_numlin_shift];
+                MIFdata = new interpretedMIF[16];
                 MIFdata[0].CntFramesInSequence = 0;
                 MIFdata[0].CntFramesOldPart = 0;
-                _FrameCountInSequence = new uint[R1_Cube6_numlin_shift];
+                _FrameCountInSequence = new uint[16];
                 _FrameCountInSequence[0] = 0;
                 _NumberOfSequences = 0;
                 CubeType = "unknown";
 
-                SDSequenceInfo = new SequenceInfo[R1_Cube6_numlin_shift];
+                SDSequenceInfo = new SequenceInfo[16];
                
             }
             catch
