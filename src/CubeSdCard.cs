@@ -625,7 +625,7 @@ namespace ClassLibrarySD
 
         long checkIIFinReadBuffer(int Offset2IIF)
         {
-            long returnValue = 0;
+            long returnValue = FC_OK;
 
             if (SDReadBuffer[Offset2IIF] != 0)
             {
@@ -702,7 +702,7 @@ namespace ClassLibrarySD
                 {// read from buffer
                     int loc = RM.SDOffsetFirstFrame + (int)(frameNumber - RM.SDFirstFrameInBlock) * (int)_FrameSize;
                     FramesToRead = checkIIFinReadBuffer(loc);
-                    if (FramesToRead == 0 )
+                    if (FramesToRead == FC_OK)
                     {
                         FramesToRead = 1;
                         if (Cmd == CubeSdCard.SDcommands.CMD_READ_FRAME)
@@ -766,7 +766,7 @@ namespace ClassLibrarySD
                             // check for corrupted frame in SD read buffer
                             long checkFrame = checkIIFinReadBuffer(RM.SDOffsetFirstFrame);
                                 
-                            if (checkFrame != 0)
+                            if (checkFrame != FC_OK)
                             {
                                 FramesToRead = checkFrame;
                             }
